@@ -271,6 +271,9 @@ namespace Quest.Schema.MSSQL.Modules
                 
                 currentProgress.SendPercentCallBack(++current * 100 / scriptCollection.Count);
             }
+            // Items that scripting added to SyncCollection (recompiles, alters after stubs) come last.
+            foreach (var item in context.SyncCollection.GetSorted().Except(scriptCollection))
+                ScriptItem(item, context);
 
             currentProgress.EndProcess();
 
