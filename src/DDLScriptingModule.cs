@@ -163,12 +163,12 @@ namespace Quest.Schema.MSSQL.Modules
             FilterList<int, short> scriptProperties = new FilterList<int, short>(true);
             FilterList<int, short> extraProperties = new FilterList<int, short>(true);
 
-            // The owner and original-object extra properties, scoped to 17039360, are added only
+            // The owner and original-object extra properties, scoped to synonyms, are added only
             // when the More9 condition holds for the divisor.
             if (Divisors.Conditions.All.More9.IsTrue(divisor))
             {
-                extraProperties.Add(17039360, (short)PropertyIds.Owner);
-                extraProperties.Add(17039360, (short)PropertyIds.OriginalObject);
+                extraProperties.Add((int)NodeTypes.Synonym, (short)PropertyIds.Owner);
+                extraProperties.Add((int)NodeTypes.Synonym, (short)PropertyIds.OriginalObject);
             }
             extraProperties.Add((short)PropertyIds.IsSchemaBound);
             extraProperties.Add((short)PropertyIds.IsSchemaBoundReferencing);
