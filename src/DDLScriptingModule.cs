@@ -98,8 +98,7 @@ namespace Quest.Schema.MSSQL.Modules
             }
             else
             {
-                int? slot = sources.SourceSlotNumber;
-                if (slot != null)
+                if (sources.SourceSlotNumber != null)
                 {
                     source = sources.Source;
                     model = models[sources.SourceSlotNumber.Value] as SingleModel<VersionEditionDivisor, PropertyHolderContext>;
@@ -116,7 +115,7 @@ namespace Quest.Schema.MSSQL.Modules
             if (ReferenceEquals(model, null))
                 throw new ApplicationException("Can't select model");
             if (ReferenceEquals(divisor, null))
-                divisor = model.Divisor as VersionEditionDivisor;
+                divisor = model.Divisor;
 
             if (callback.IsAborted)
                 return null;
@@ -228,7 +227,7 @@ namespace Quest.Schema.MSSQL.Modules
             currentProgress.EndProcess();
             currentProgress = progress.NextProcess();
             int current = 0;
-            foreach (Common.Interfaces.Compare.SelectedObject selectedObj in objects)
+            foreach (SelectedObject selectedObj in objects)
             {
                 if (callback.IsAborted)
                     return null;
@@ -445,8 +444,7 @@ namespace Quest.Schema.MSSQL.Modules
                             owner = actionAlter;
                         }
                         DDLPropActionEdit action = owner.CreateAction(ScriptActions.Infos.Alter) as DDLPropActionEdit;
-                        var name = context.ActionGenerator.NormalizeObjectName(ScriptActions.Infos.Alter, propItem.Levels);
-                        action.SetObject(name);
+                        action.SetObject(context.ActionGenerator.NormalizeObjectName(ScriptActions.Infos.Alter, propItem.Levels));
                         action.Properties.SetProperty(propItem.PropertyInfo, propItem.Value);
                         owner.SaveAction(action);
                         if (!ReferenceEquals(actionAlter, null))
