@@ -353,7 +353,7 @@ namespace Quest.Schema.MSSQL.Modules
         /// Scripting procedure
         /// </summary>
         /// <param name="item">Scripting item</param>
-        /// <returns>Null on success, Collision if script colision is detected</returns>
+        /// <returns>Null on success, Collision if script collision is detected</returns>
         private static Collision ScriptItem(DDLScriptItem item, DDLScriptingContext context)
         {
             // Child items are never scripted on their own; the work is done through their main
@@ -401,16 +401,16 @@ namespace Quest.Schema.MSSQL.Modules
                                 if (depend.Type.IsStrong ||
                                     depend.Type.IsStrongDuringCreate)
                                 {
-                                    Collision script = ScriptItem(dependItem, context);
-                                    if (ReferenceEquals(script, null))
+                                    Collision collision = ScriptItem(dependItem, context);
+                                    if (ReferenceEquals(collision, null))
                                         continue;
                                     // A collision whose cycle does not close at this item is
                                     // passed up the call chain unchanged. Only the item the cycle
                                     // points back to handles it, by writing a stub for the
                                     // dependency and marking it completed.
-                                    if (!item.Levels.Equals(script.Obj))
-                                        return script;
-                                    context.ScriptStub(dependItem.Levels, script);
+                                    if (!item.Levels.Equals(collision.Obj))
+                                        return collision;
+                                    context.ScriptStub(dependItem.Levels, collision);
                                     dependItem.Completed = true;
                                 }
                                 else if (context.CanRefreshItem(item.Levels.LastLevelTypeIndex))
@@ -480,10 +480,10 @@ namespace Quest.Schema.MSSQL.Modules
             {
                 foreach (var complexItem in complexItems)
                 {
-                    DDLScriptItem complexItemToChck;
-                    if (context.SyncCollection.TryGetObj(complexItem, out complexItemToChck) &&
-                        !complexItemToChck.IsChild)
-                        complexItemToChck.Completed = true;
+                    DDLScriptItem complexItemToCheck;
+                    if (context.SyncCollection.TryGetObj(complexItem, out complexItemToCheck) &&
+                        !complexItemToCheck.IsChild)
+                        complexItemToCheck.Completed = true;
                 }
             }
             return null;
